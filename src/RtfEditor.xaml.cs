@@ -241,6 +241,10 @@ namespace be.cyladex.rtfeditor
 				{
 					range.Load(fStream, System.Windows.Forms.DataFormats.Rtf);
 				}
+				if (onLoadComplete != null)
+				{
+					onLoadComplete(mainRTB.Document);
+				}
 			}
 		}
 
