@@ -55,6 +55,26 @@ namespace be.cyladex.rtfeditor
 		{
 			InitializeComponent();
 			HookupEventHandlers();
+			Loaded += RtfEditor_Loaded;
+			Unloaded += RtfEditor_Unloaded;
+		}
+
+		/// <summary>
+		/// The value-changed registrations keep the control alive, so they are released when it is
+		/// unloaded; loading makes them again and applies the values set in between.
+		/// </summary>
+		private void RtfEditor_Loaded(object sender, RoutedEventArgs e)
+		{
+			RemoveEventHandlers();
+			HookupEventHandlers();
+			IsBewerkbaarChangedCallback(this, e);
+			IsBewerkModusChangedCallback(this, e);
+			IsTitleChangedCallback(this, e);
+		}
+
+		private void RtfEditor_Unloaded(object sender, RoutedEventArgs e)
+		{
+			RemoveEventHandlers();
 		}
 
 		private void HookupEventHandlers()
@@ -188,9 +208,16 @@ namespace be.cyladex.rtfeditor
 			TextRange rtbDocumentContents = new TextRange(mainRTB.Document.ContentStart, mainRTB.Document.ContentEnd);
 			TextPointer InsertPosition = mainRTB.Document.ContentStart.GetNextInsertionPosition(LogicalDirection.Forward);
 			TextPointer cEnd = mainRTB.Document.ContentEnd.GetNextInsertionPosition(LogicalDirection.Backward);
+			// A file over 10 MB was never loaded, so the document holds only the notice: saving or
+			// deleting would lose the file.
+			if (File.Exists(mFileName) && new FileInfo(mFileName).Length > 10485760)
+			{
+				MessageBox.Show("File too big, file will not be saved", "CYLADEX");
+				return false;
+			}
 			// Compares the first and last insertion positions of the document: when they coincide
-			// there is no content to keep, so the file is deleted and the save still counts as
-			// done.
+			// there is no content to keep, so the file is deleted and the save counts as done once
+			// the delete succeeds.
 			if (InsertPosition.CompareTo(cEnd) == 0)
 			{
 				//Empty document, just remove the file
@@ -198,7 +225,11 @@ namespace be.cyladex.rtfeditor
 				{
 					File.Delete(mFileName);
 				}
-				catch (Exception) { }
+				catch (Exception)
+				{
+					MessageBox.Show("File could not be deleted", "CYLADEX");
+					return false;
+				}
 
 				return true;
 			}
@@ -226,6 +257,8 @@ namespace be.cyladex.rtfeditor
 
 		private void OpenFile()
 		{
+			// The previous file's text goes first, so it is not shown or saved under the new name.
+			mainRTB.Document.Blocks.Clear();
 			if (File.Exists(mFileName))
 			{
 				FileInfo fileInfo = new FileInfo(mFileName);
