@@ -272,7 +272,7 @@ namespace be.cyladex.rtfeditor
 				TextRange range = new TextRange(mainRTB.Document.ContentStart, mainRTB.Document.ContentEnd);
 				using (FileStream fStream = new FileStream(mFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
-					range.Load(fStream, System.Windows.Forms.DataFormats.Rtf);
+					range.Load(fStream, DataFormats.Rtf);
 				}
 				if (onLoadComplete != null)
 				{
