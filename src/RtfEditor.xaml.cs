@@ -23,7 +23,7 @@ namespace be.cyladex.rtfeditor
 
 		public static readonly DependencyProperty IsBewerkbaarProperty = DependencyProperty.Register("IsBewerkbaar", typeof(bool), typeof(RtfEditor), new PropertyMetadata(true));
 
-		public static readonly DependencyProperty PageWidthProperty = DependencyProperty.Register("PageWidth", typeof(int), typeof(RtfEditor), new PropertyMetadata(100, PageWidhtChangedCallback));
+		public static readonly DependencyProperty PageWidthProperty = DependencyProperty.Register("PageWidth", typeof(int), typeof(RtfEditor), new PropertyMetadata(100, PageWidthChangedCallback));
 
 		public event DefaultDeletage onCloseClicked;
 
@@ -68,8 +68,8 @@ namespace be.cyladex.rtfeditor
 			RemoveEventHandlers();
 			HookupEventHandlers();
 			IsBewerkbaarChangedCallback(this, e);
-			IsBewerkModusChangedCallback(this, e);
-			IsTitleChangedCallback(this, e);
+			BewerkModusChangedCallback(this, e);
+			TitleChangedCallback(this, e);
 		}
 
 		private void RtfEditor_Unloaded(object sender, RoutedEventArgs e)
@@ -81,15 +81,15 @@ namespace be.cyladex.rtfeditor
 		{
 			// Changes to these dependency properties are watched through TypeDescriptor, so the
 			// layout, title and button follow every set, bindings included.
-			TypeDescriptor.GetProperties(this)["BewerkModus"].AddValueChanged(this, IsBewerkModusChangedCallback);
+			TypeDescriptor.GetProperties(this)["BewerkModus"].AddValueChanged(this, BewerkModusChangedCallback);
 			TypeDescriptor.GetProperties(this)["IsBewerkbaar"].AddValueChanged(this, IsBewerkbaarChangedCallback);
-			TypeDescriptor.GetProperties(this)["Title"].AddValueChanged(this, IsTitleChangedCallback);
+			TypeDescriptor.GetProperties(this)["Title"].AddValueChanged(this, TitleChangedCallback);
 		}
 
 		private void RemoveEventHandlers()
 		{
-			TypeDescriptor.GetProperties(this)["Title"].RemoveValueChanged(this, IsTitleChangedCallback);
-			TypeDescriptor.GetProperties(this)["BewerkModus"].RemoveValueChanged(this, IsBewerkModusChangedCallback);
+			TypeDescriptor.GetProperties(this)["Title"].RemoveValueChanged(this, TitleChangedCallback);
+			TypeDescriptor.GetProperties(this)["BewerkModus"].RemoveValueChanged(this, BewerkModusChangedCallback);
 			TypeDescriptor.GetProperties(this)["IsBewerkbaar"].RemoveValueChanged(this, IsBewerkbaarChangedCallback);
 		}
 
@@ -110,7 +110,7 @@ namespace be.cyladex.rtfeditor
 		/// leaving it hides the toolbar and lets the text box span rows 1 and 2 again. Nothing
 		/// changes while IsBewerkbaar is false.
 		/// </summary>
-		private void IsBewerkModusChangedCallback(object sender, EventArgs e)
+		private void BewerkModusChangedCallback(object sender, EventArgs e)
 		{
 			if (IsBewerkbaar)
 			{
@@ -133,7 +133,7 @@ namespace be.cyladex.rtfeditor
 			}
 		}
 
-		private void IsTitleChangedCallback(object sender, EventArgs e)
+		private void TitleChangedCallback(object sender, EventArgs e)
 		{
 			lblTitel.Content = Title;
 		}
@@ -164,7 +164,7 @@ namespace be.cyladex.rtfeditor
 		/// The text box document gets the new width directly, so the page width follows the
 		/// property.
 		/// </summary>
-		private static void PageWidhtChangedCallback(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+		private static void PageWidthChangedCallback(DependencyObject obj, DependencyPropertyChangedEventArgs e)
 		{
 
 			((RtfEditor)obj).mainRTB.Document.PageWidth = (int)e.NewValue;
