@@ -206,7 +206,7 @@ namespace be.cyladex.rtfeditor
 		private bool SaveFile()
 		{
 			TextRange rtbDocumentContents = new TextRange(mainRTB.Document.ContentStart, mainRTB.Document.ContentEnd);
-			TextPointer InsertPosition = mainRTB.Document.ContentStart.GetNextInsertionPosition(LogicalDirection.Forward);
+			TextPointer cStart = mainRTB.Document.ContentStart.GetNextInsertionPosition(LogicalDirection.Forward);
 			TextPointer cEnd = mainRTB.Document.ContentEnd.GetNextInsertionPosition(LogicalDirection.Backward);
 			// A file over 10 MB was never loaded, so the document holds only the notice: saving or
 			// deleting would lose the file.
@@ -218,7 +218,7 @@ namespace be.cyladex.rtfeditor
 			// Compares the first and last insertion positions of the document: when they coincide
 			// there is no content to keep, so the file is deleted and the save counts as done once
 			// the delete succeeds.
-			if (InsertPosition.CompareTo(cEnd) == 0)
+			if (cStart.CompareTo(cEnd) == 0)
 			{
 				//Empty document, just remove the file
 				try
@@ -324,8 +324,7 @@ namespace be.cyladex.rtfeditor
 
 			if (dialog.ShowDialog() == true)
 			{
-				string path = dialog.FileName;
-				BitmapImage bitmap = new BitmapImage(new Uri(path, UriKind.Absolute));
+				BitmapImage bitmap = new BitmapImage(new Uri(dialog.FileName, UriKind.Absolute));
 				// Either side over 500 causes a scale-down that keeps the aspect ratio.
 				if (bitmap.Width > 500 || bitmap.Height > 500)
 				{
